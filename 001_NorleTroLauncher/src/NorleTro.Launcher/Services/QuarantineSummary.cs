@@ -1,0 +1,6 @@
+namespace NorleTro.Launcher.Services;
+
+public sealed record QuarantineSummary(
+    int FileCount,
+    long SizeBytes,
+    string DirectoryPath);
