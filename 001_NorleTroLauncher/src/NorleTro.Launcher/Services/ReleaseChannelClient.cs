@@ -225,8 +225,8 @@ public sealed class ReleaseChannelClient
             var lastReportedBytes = bytesDone;
             var lastReportTimestamp = System.Diagnostics.Stopwatch.GetTimestamp();
             progress?.Report((bytesDone, bytesTotal));
-            await using var remote = await response.Content.ReadAsStreamAsync(cancellationToken);
-            await using var local = new FileStream(
+            using var remote = await response.Content.ReadAsStreamAsync(cancellationToken);
+            using var local = new FileStream(
                 destinationPath,
                 resumed ? FileMode.Append : FileMode.Create,
                 FileAccess.Write,
@@ -268,7 +268,7 @@ public sealed class ReleaseChannelClient
         long maximumBytes,
         CancellationToken cancellationToken)
     {
-        await using var remote = await content.ReadAsStreamAsync(cancellationToken);
+        using var remote = await content.ReadAsStreamAsync(cancellationToken);
         using var destination = new MemoryStream(checked((int)maximumBytes));
         var buffer = new byte[64 * 1024];
         using var readCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);

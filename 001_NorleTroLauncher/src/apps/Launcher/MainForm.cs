@@ -184,7 +184,7 @@ public sealed class MainForm : Form
                 : $"Installed {localVersion}; production release {channel.LatestVersion}.";
             _statusLabel.Text = "Checking installed files...";
 
-            InstallationCheck check = await updater.CheckInstallationAsync(channel, artifact, allowUpdate: true, token);
+            InstallationCheck check = await updater.CheckInstallationAsync(channel, artifact, forceFullVerification: _forceFullRepair || repairOnly, token);
             if (check.NeedsRepair)
             {
                 _statusLabel.Text = localVersion.Length == 0 ? "Installing NorleTro..." : "Updating or repairing NorleTro...";

@@ -396,6 +396,8 @@ public sealed class UpdateService
             }
 
             progress?.Report(new UpdateProgress("Verifying update...", plan.DownloadBytes, plan.DownloadBytes));
+            await _client.DownloadFileAsync(artifact.BuildManifestFileName,
+                IntegrityService.ResolveManagedPath(_layout.StagingDirectory, EmbeddedManifestPath), null, cancellationToken).ConfigureAwait(false);
             await VerifyStagedPayloadAsync(_layout.StagingDirectory, buildManifest, artifact.BuildManifestSha256, cancellationToken)
                 .ConfigureAwait(false);
 
