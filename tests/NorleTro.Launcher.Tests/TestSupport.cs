@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
@@ -12,13 +13,44 @@ namespace NorleTro.Launcher.Tests;
 internal static class TestSupport
 {
     public static readonly string GameStandIn = Path.Combine(AppContext.BaseDirectory, "NorleTro.exe");
+    private static readonly BlockingCollection<(Action Work, TaskCompletionSource<bool> Done)> UiWork = new();
+
+    static TestSupport()
+    {
+        var uiThread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (var (work, done) in UiWork.GetConsumingEnumerable())
+            {
+                try
+                {
+                    work();
+                    done.SetResult(true);
+                }
+                catch (Exception exception)
+                {
+                    done.SetException(exception);
+                }
+            }
+        }) { IsBackground = true };
+        uiThread.SetApartmentState(ApartmentState.STA);
+        uiThread.Start();
+    }
+
+    /// <summary>Mono posts every WinForms continuation to the first thread that used WinForms, so all windows live on one thread.</summary>
+    public static void OnUiThread(Action work)
+    {
+        var done = new TaskCompletionSource<bool>();
+        UiWork.Add((work, done));
+        done.Task.GetAwaiter().GetResult();
+    }
 
     [ModuleInitializer]
     internal static void RedirectUserData()
     {
         string home = Path.Combine(Path.GetTempPath(), "norletro-tests-" + Guid.NewGuid().ToString("N"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
-        Environment.SetEnvironmentVariable("HOME", home);
+        Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.Combine(home, "Desktop"));
     }
 
     public static InstallLayout ResetDefaultInstall()
@@ -43,6 +75,12 @@ internal static class TestSupport
             Application.DoEvents();
             Thread.Sleep(20);
         }
+    }
+
+    public static string WaitForLaunchArguments(string recordFile)
+    {
+        PumpUntil(() => File.Exists(recordFile) && File.ReadAllText(recordFile).EndsWith(Environment.NewLine));
+        return File.ReadAllText(recordFile).Trim();
     }
 
     public static string Sha256(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
