@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 namespace NorleTro.Launcher.Tests;
 
 public sealed class LauncherPartsTests
@@ -19,17 +21,25 @@ public sealed class LauncherPartsTests
     }
 
     [Fact]
-    public void ExistingLauncherWindowIsRestoredWhenASecondStartAsksForIt()
+    public void SecondLauncherExitsAndAsksTheRunningOneToComeToTheFront()
     {
         TestSupport.OnUiThread(() =>
         {
             using LauncherInstanceGuard? guard = LauncherInstanceGuard.TryAcquire();
             using var window = new Form();
             window.Show();
-            window.WindowState = FormWindowState.Minimized;
+            string request = Path.Combine(InstallPaths.StateDirectory, "launcher.activate");
 
-            LauncherInstanceGuard.ActivateExistingWindow();
-            TestSupport.PumpUntil(() => window.WindowState == FormWindowState.Normal);
+            using Process second = Process.Start(Path.Combine(AppContext.BaseDirectory, "NorleTro.Launcher.exe"))!;
+            bool exited = second.WaitForExit(30_000);
+            if (!exited)
+            {
+                second.Kill();
+            }
+
+            Assert.True(exited);
+            Assert.True(File.Exists(request));
+            TestSupport.PumpUntil(() => !File.Exists(request));
         });
     }
 
