@@ -30,22 +30,28 @@ public sealed class UpdateServiceTests : IDisposable
             channel, ReleaseChannelClient.SelectGameArtifact(channel)!, false, CancellationToken.None);
     }
 
-    private async Task InstallAsync(UpdateService updater)
+    private async Task<UpdateService> InstallAsync(string version = "1.0.0", string notes = "first", TimeProvider? clock = null)
     {
+        _server.Publish(version, Release(notes));
+        var updater = new UpdateService(_client, _layout, clock);
         ReleaseChannelManifest channel = await _client.FetchChannelAsync(CancellationToken.None);
         ReleaseArtifact artifact = ReleaseChannelClient.SelectGameArtifact(channel)!;
         InstallationCheck check = await updater.CheckInstallationAsync(channel, artifact, false, CancellationToken.None);
         Assert.True(check.NeedsRepair);
         await updater.ApplyUpdateAsync(channel, artifact, check.BuildManifest, null, CancellationToken.None);
+        return updater;
+    }
+
+    private void WriteGameFile(string relativePath, string text)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(GamePath(relativePath))!);
+        File.WriteAllText(GamePath(relativePath), text);
     }
 
     [Fact]
     public async Task FirstInstallPutsTheGameInPlaceRecordedAndHealthy()
     {
-        _server.Publish("1.0.0", Release("first"));
-        var updater = new UpdateService(_client, _layout);
-
-        await InstallAsync(updater);
+        UpdateService updater = await InstallAsync();
 
         Assert.Equal(GameBytes, File.ReadAllBytes(_layout.ResolveGameExecutable()));
         Assert.Equal("first", File.ReadAllText(GamePath("Content/notes.txt")));
@@ -59,12 +65,9 @@ public sealed class UpdateServiceTests : IDisposable
     [Fact]
     public async Task UnlistedFilesAreQuarantinedWhilePlayerDataStays()
     {
-        _server.Publish("1.0.0", Release("first"));
-        var updater = new UpdateService(_client, _layout);
-        await InstallAsync(updater);
-        Directory.CreateDirectory(GamePath("Saved"));
-        File.WriteAllText(GamePath("Saved/settings.ini"), "mine");
-        File.WriteAllText(GamePath("Content/cheat.dll"), "unlisted");
+        UpdateService updater = await InstallAsync();
+        WriteGameFile("Saved/settings.ini", "mine");
+        WriteGameFile("Content/cheat.dll", "unlisted");
 
         InstallationCheck check = await CheckAsync(updater);
 
@@ -79,12 +82,10 @@ public sealed class UpdateServiceTests : IDisposable
     [Fact]
     public async Task ForcedFullVerificationFindsAChangedFileThatTheQuickCheckTrustsAndRepairRestoresIt()
     {
-        _server.Publish("1.0.0", Release("first"));
-        var updater = new UpdateService(_client, _layout);
-        await InstallAsync(updater);
+        UpdateService updater = await InstallAsync();
         string notes = GamePath("Content/notes.txt");
         DateTime written = File.GetLastWriteTimeUtc(notes);
-        File.WriteAllText(notes, "fir5t");
+        WriteGameFile("Content/notes.txt", "fir5t");
         File.SetLastWriteTimeUtc(notes, written);
 
         Assert.False((await CheckAsync(updater)).NeedsRepair);
@@ -102,11 +103,8 @@ public sealed class UpdateServiceTests : IDisposable
     [Fact]
     public async Task NewReleaseUpdatesIncrementallyDownloadingOnlyTheChangedFile()
     {
-        _server.Publish("1.0.0", Release("first"));
-        var updater = new UpdateService(_client, _layout);
-        await InstallAsync(updater);
-        Directory.CreateDirectory(GamePath("Saved"));
-        File.WriteAllText(GamePath("Saved/save.dat"), "progress");
+        UpdateService updater = await InstallAsync();
+        WriteGameFile("Saved/save.dat", "progress");
         ReleaseArtifact artifact = _server.Publish("1.1.0", Release("second"));
         int requestsBefore = _server.Requests.Length;
         ReleaseChannelManifest channel = await _client.FetchChannelAsync(CancellationToken.None);
@@ -127,9 +125,7 @@ public sealed class UpdateServiceTests : IDisposable
     [Fact]
     public async Task ChannelOlderThanTheInstallIsRefusedAndTheInstallIsLeftAlone()
     {
-        _server.Publish("2.0.0", Release("new"));
-        var updater = new UpdateService(_client, _layout);
-        await InstallAsync(updater);
+        UpdateService updater = await InstallAsync("2.0.0", "new");
         _server.Publish("1.9.0", Release("old"));
 
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => CheckAsync(updater));
@@ -143,8 +139,7 @@ public sealed class UpdateServiceTests : IDisposable
     public async Task FullVerificationIsDueSevenDaysAfterTheLastOne()
     {
         var clock = new ManualTimeProvider();
-        _server.Publish("1.0.0", Release("first"));
-        await InstallAsync(new UpdateService(_client, _layout, clock));
+        await InstallAsync(clock: clock);
 
         clock.Now += TimeSpan.FromDays(6);
         InstallationCheck quick = await CheckAsync(new UpdateService(_client, _layout, clock));
