@@ -160,7 +160,7 @@ public static class LauncherMaintenance
         try
         {
             using var process = Process.GetProcessById(processId.Value);
-            if (!process.WaitForExit(30_000))
+            if (!SpinWait.SpinUntil(() => process.HasExited, 30_000))
             {
                 throw new TimeoutException("The launcher did not close within 30 seconds.");
             }
