@@ -23,9 +23,9 @@ public sealed class MainFormTests : IDisposable
         new LauncherPreferences { LaunchAutomaticallyWhenReady = launchAutomatically, CloseLauncherAfterGameStarts = false }.Save();
     }
 
-    private static MainForm RunLauncher(bool returnFromGame = false)
+    private static MainForm RunLauncher(bool returnFromGame = false, bool forceFullRepair = false)
     {
-        var form = new MainForm(["--windowed"], returnFromGame: returnFromGame);
+        var form = new MainForm(["--windowed"], forceFullRepair, returnFromGame);
         form.Show();
         WaitUntilIdle(form);
         return form;
@@ -110,6 +110,24 @@ public sealed class MainFormTests : IDisposable
             WaitUntilIdle(form);
 
             Assert.Equal("release notes", File.ReadAllText(notes));
+        });
+    }
+
+    [Fact]
+    public void PlayAfterAStartupRepairStartsTheGame()
+    {
+        TestSupport.OnUiThread(() =>
+        {
+            SavePreferences(launchAutomatically: false);
+            RunLauncher().Dispose();
+
+            using MainForm form = RunLauncher(forceFullRepair: true);
+            Assert.Contains("Repair complete. All managed files are verified.", Shown(form));
+            Find(form, "Play").PerformClick();
+            WaitUntilIdle(form);
+
+            Assert.Contains("Game is running.", Shown(form));
+            Assert.Equal("\"--windowed\"", TestSupport.WaitForLaunchArguments(LaunchRecord));
         });
     }
 

@@ -7,7 +7,7 @@ namespace NorleTro.Launcher;
 public sealed class MainForm : Form
 {
     private readonly string[] _launchArgs;
-    private readonly bool _forceFullRepair;
+    private bool _forceFullRepair;
     private readonly bool _returnFromGame;
     private readonly Label _brandLabel = new();
     private readonly Label _titleLabel = new();
@@ -237,6 +237,7 @@ public sealed class MainForm : Form
             {
                 _statusLabel.Text = "Repair complete. All managed files are verified.";
                 _progress.Value = 1000;
+                _forceFullRepair = false;
                 return;
             }
 

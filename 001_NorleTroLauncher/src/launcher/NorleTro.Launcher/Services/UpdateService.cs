@@ -53,6 +53,7 @@ public sealed class UpdateService
             {
                 // A transient read failure must not masquerade as a missing
                 // install, which would trigger a needless full repair.
+                throw;
             }
         }
 
