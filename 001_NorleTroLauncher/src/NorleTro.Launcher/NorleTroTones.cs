@@ -1,10 +1,3 @@
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Windows.Forms;
-using NorleTro.Launcher.Models;
-using NorleTro.Launcher.Services;
-
 namespace NorleTro.Launcher;
 
 internal enum NorleTroButtonTone

@@ -1,12 +1,3 @@
-using System.Drawing.Imaging;
-using System.Diagnostics.CodeAnalysis;
-using System.Security.Cryptography;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using System.Text.Json.Serialization.Metadata;
-using System.IO.Compression;
-using System.Net.Sockets;
-using System.Reflection.PortableExecutable;
 using Microsoft.Win32;
 
 namespace NorleTro.Launcher.Setup;

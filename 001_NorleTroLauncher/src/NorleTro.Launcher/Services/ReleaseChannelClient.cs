@@ -3,7 +3,6 @@ using System.Net.Http.Json;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace NorleTro.Launcher.Services;
 
