@@ -102,7 +102,7 @@ internal sealed class NorleTroButton : Button
                 Color.FromArgb(116, 124, 136));
         }
 
-        var palette = Tone switch
+        (Color Top, Color Bottom, Color Border, Color Text) palette = Tone switch
         {
             NorleTroButtonTone.Primary => (
                 Color.FromArgb(207, 164, 73),
@@ -128,15 +128,15 @@ internal sealed class NorleTroButton : Button
 
         if (_pressed)
         {
-            return (palette.Item2, palette.Item2, palette.Item3, palette.Item4);
+            return (palette.Bottom, palette.Bottom, palette.Border, palette.Text);
         }
 
         if (_mouseOver)
         {
-            return (ControlPaint.Light(palette.Item1, .12F), ControlPaint.Light(palette.Item2, .08F), ControlPaint.Light(palette.Item3, .18F), palette.Item4);
+            return (ControlPaint.Light(palette.Top, .12F), ControlPaint.Light(palette.Bottom, .08F), ControlPaint.Light(palette.Border, .18F), palette.Text);
         }
 
-        return (palette.Item1, palette.Item2, palette.Item3, palette.Item4);
+        return palette;
     }
 
     private static GraphicsPath RoundedRectangle(Rectangle bounds, int radius)

@@ -48,8 +48,7 @@ public sealed class LauncherSettings
             throw new InvalidOperationException("Launcher apiBase must be an absolute HTTP(S) URL.");
         }
 
-        var isLoopback = uri.IsLoopback;
-        if (uri.Scheme != Uri.UriSchemeHttps && !AllowInsecureHttp && !isLoopback)
+        if (uri.Scheme != Uri.UriSchemeHttps && !AllowInsecureHttp && !uri.IsLoopback)
         {
             throw new InvalidOperationException(
                 "The production launcher requires HTTPS for release manifests and downloads.");

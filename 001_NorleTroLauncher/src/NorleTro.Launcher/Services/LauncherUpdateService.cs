@@ -11,7 +11,7 @@ public sealed class LauncherUpdateService(ReleaseChannelClient client, InstallLa
 
     public bool NeedsUpdate(ReleaseArtifact artifact)
     {
-        if (artifact.ProductId != "norletro-win64-launcher-setup")
+        if (artifact.ProductId != ReleaseChannelClient.LauncherProductId)
         {
             throw new InvalidOperationException("The selected artifact is not the NorleTro launcher setup.");
         }

@@ -135,15 +135,15 @@ public sealed class ReleaseChannelClient
             cancellationToken);
         response.EnsureSuccessStatusCode();
         if (response.Content.Headers.ContentLength is { } contentLength
-            && contentLength != (long)artifact.BuildManifestSizeBytes)
+            && contentLength != artifact.BuildManifestSizeBytes)
         {
             throw new InvalidOperationException("The runtime file manifest size does not match the release channel.");
         }
         var bytes = await ReadContentBytesAsync(
             response.Content,
-            (long)artifact.BuildManifestSizeBytes,
+            artifact.BuildManifestSizeBytes,
             cancellationToken);
-        if (bytes.Length != (long)artifact.BuildManifestSizeBytes)
+        if (bytes.Length != artifact.BuildManifestSizeBytes)
         {
             throw new InvalidOperationException("The runtime file manifest size does not match the release channel.");
         }
